@@ -1,0 +1,9 @@
+namespace UpdateLCDFW.models
+{
+    public enum USBStatus
+    {
+        UP,
+        DOWN,
+        REMOVED
+    }
+}

@@ -874,7 +874,7 @@ namespace UpdateLCDFW
         public bool SetFrameRate(byte FrameRate)
         {
             return
-              Send(CmdType.MSG_QERRN_CMD_FRAME_RATE, (byte)120);
+              Send(CmdType.MSG_QERRN_CMD_FRAME_RATE, FrameRate);
         }
 
         public string SendHeartBeat()

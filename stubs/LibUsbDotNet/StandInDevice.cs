@@ -25,7 +25,7 @@ namespace LibUsbDotNet.StandIn
 
         internal event Action Answered;
 
-        public bool IsPlugged
+        internal bool IsPlugged
         {
             get { lock (plugged) { return plugged.Contains(this); } }
         }

@@ -5,6 +5,7 @@ using LibUsbDotNet.Main;
 using LibUsbDotNet.WinUsb;
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -356,7 +357,7 @@ namespace UpdateLCDFW
                 GetVer(null);
             }
         }
-        private Queue<byte[]> rxList = new Queue<byte[]>();
+        private ConcurrentQueue<byte[]> rxList = new ConcurrentQueue<byte[]>();
         private void OnRxEndPointData(object sondor, EndpointDataEventArgs e)
         {
             try
@@ -454,7 +455,7 @@ namespace UpdateLCDFW
             int rLen = 0;
             if (bytes != null)
             {
-                len = 102400;
+                len = Math.Max(102400, 512 + bytes.Length);
                 rLen = bytes.Length;
             }
             byte[] buf = new byte[len];
@@ -507,8 +508,8 @@ namespace UpdateLCDFW
                         else
                              CloseRFUsb(winUsbSender);
                     }
+                    return ec;
                 }
-                return LibUsbDotNet.Main.ErrorCode.Success;
             }
             return RfWriterUnavailable;
         }
@@ -568,7 +569,7 @@ namespace UpdateLCDFW
                 {
                     return null;
                 }
-                byte[] buf = rxList.Dequeue();
+                rxList.TryDequeue(out byte[] buf);
                 return buf;
             }
             return null;
@@ -621,7 +622,7 @@ namespace UpdateLCDFW
                     ConsecutiveRetries = 0;
                     iTryNum = 0;
                 }
-                if (isImg)
+                if (isImg && ec == LibUsbDotNet.Main.ErrorCode.Success)
                 {
                     return CheckImg(bytes, t);
                 }
@@ -757,6 +758,7 @@ namespace UpdateLCDFW
                     int writeLen;
                     using (var fs = File.OpenRead(filePath))
                     {
+                        Array.Resize(ref readBuf, Math.Max(readBuf.Length, 512 + (int)fs.Length));
                         writeLen = fs.Read(readBuf, 512, (int)fs.Length);
                     }
                     byte[] cmdBuf = GetBaseCmdBuf((byte)CmdType.MSG_QERRN_CMD_RV0_FILE_START, out long t);
@@ -802,6 +804,7 @@ namespace UpdateLCDFW
                 Buffer.BlockCopy(readBuf, 0, readBuf, 0, readBuf.Length);
                 try
                 {
+                    Array.Resize(ref readBuf, Math.Max(readBuf.Length, 512 + (int)fs.Length));
                     int writeLen = fs.Read(readBuf, 512, (int)fs.Length);
                     byte[] cmdBuf = GetBaseCmdBuf((byte)CmdType.MSG_QERRN_CMD_RV0_FILE_START, out long t);
                     cmdBuf[8] = (byte)((fileSaveUrl.Length >> 24) & 0xff);

@@ -116,6 +116,15 @@ namespace UpdateLCDFW.Tests
             Assert.Equal(jpg, payload.Take(jpg.Length));
             Assert.False(usb.PushJpg(null));
             Assert.False(usb.PushJpg(new byte[0]));
+
+            // A frame larger than the 100 KB packet goes whole.
+            byte[] big = Enumerable.Range(0, 150000).Select(i => (byte)i).ToArray();
+            Assert.True(usb.PushJpg(big));
+            Assert.Equal(big, panel.Packets.Last().Payload.Take(big.Length));
+
+            // A failed write is no pushed frame.
+            panel.Unplug();
+            Assert.False(usb.PushJpg(jpg));
         }
 
         [Fact]
@@ -147,6 +156,10 @@ namespace UpdateLCDFW.Tests
             Assert.Equal(ErrorCode.Success, WinUsb.GetRFSender().RfSend(packet));
             Assert.Equal(packet, WinUsb.GetRFReciver().RfRead(64));
             Assert.Null(WinUsb.GetRFReciver().RfRead(64));
+
+            var sender = WinUsb.GetRFSender();
+            plugged[0].Unplug();
+            Assert.NotEqual(ErrorCode.Success, sender.RfSend(packet));
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace UpdateLCDFW
                 {
                     // The level comes from the calling assembly's repository, but the appender
                     // goes on the default repository.
-                    log4net.Core.Level logger =LogManager.GetRepository(Assembly.GetCallingAssembly()).LevelMap[levelStr];
+                    log4net.Core.Level level =LogManager.GetRepository(Assembly.GetCallingAssembly()).LevelMap[levelStr];
                     log4net.Repository.Hierarchy.Hierarchy hierarchy = (log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository();
                     RollingFileAppender ap = new RollingFileAppender();
                     ap.Name = "RollingFileAppender";
@@ -68,7 +68,7 @@ namespace UpdateLCDFW
                     ap.Layout = new log4net.Layout.PatternLayout("%date [%thread] %-5level %logger - %message%newline");
                     ap.ActivateOptions();
                     // The root level filters every logger, so messages below it are never written.
-                    hierarchy.Root.Level = logger;
+                    hierarchy.Root.Level = level;
                     hierarchy.Root.AddAppender(ap);
                     hierarchy.Configured = true;
                 }

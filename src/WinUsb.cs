@@ -142,16 +142,16 @@ namespace UpdateLCDFW
         {
             try
             {
-                System.Text.RegularExpressions.Match match1 = System.Text.RegularExpressions.Regex.Match(deviceID, "vid_([0-9a-f]{4})");
-                if (!match1.Success) { return null; }
+                System.Text.RegularExpressions.Match vidMatch = System.Text.RegularExpressions.Regex.Match(deviceID, "vid_([0-9a-f]{4})");
+                if (!vidMatch.Success) { return null; }
 
-                int vid = Convert.ToInt32(match1.Groups[1].Value, 16);
+                int vid = Convert.ToInt32(vidMatch.Groups[1].Value, 16);
 
 
-                var match2 = System.Text.RegularExpressions.Regex.Match(deviceID, "pid_([0-9a-f]{4})");
-                if (!match2.Success) { return null; }
+                var pidMatch = System.Text.RegularExpressions.Regex.Match(deviceID, "pid_([0-9a-f]{4})");
+                if (!pidMatch.Success) { return null; }
 
-                int pid = Convert.ToInt32(match2.Groups[1].Value, 16);
+                int pid = Convert.ToInt32(pidMatch.Groups[1].Value, 16);
 
                 if ((pid == 0x05 && vid == WinUsb.LCDVid)
                     || (pid == RFReceiverPid && vid == WinUsb.RFReceiverVid)
@@ -175,13 +175,13 @@ namespace UpdateLCDFW
         {
             try
             {
-                var pgObj = e.NewEvent.Properties["TargetInstance"];
-                System.Text.RegularExpressions.Match matchKbd = System.Text.RegularExpressions.Regex.Match((String)((ManagementBaseObject)pgObj.Value).GetPropertyValue("Dependent"), ".+DeviceID=\"(.+)\"");
-                if (!matchKbd.Success)
+                var targetInstance = e.NewEvent.Properties["TargetInstance"];
+                System.Text.RegularExpressions.Match deviceIdMatch = System.Text.RegularExpressions.Regex.Match((String)((ManagementBaseObject)targetInstance.Value).GetPropertyValue("Dependent"), ".+DeviceID=\"(.+)\"");
+                if (!deviceIdMatch.Success)
                 {
                     return string.Empty;
                 }
-                return matchKbd.Groups[1].Value.ToLower();
+                return deviceIdMatch.Groups[1].Value.ToLower();
             }
             catch
             {
@@ -358,7 +358,7 @@ namespace UpdateLCDFW
             }
         }
         private ConcurrentQueue<byte[]> rxList = new ConcurrentQueue<byte[]>();
-        private void OnRxEndPointData(object sondor, EndpointDataEventArgs e)
+        private void OnRxEndPointData(object sender, EndpointDataEventArgs e)
         {
             try
             {

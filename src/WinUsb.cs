@@ -153,7 +153,7 @@ namespace UpdateLCDFW
 
                 int pid = Convert.ToInt32(pidMatch.Groups[1].Value, 16);
 
-                if ((pid == 0x05 && vid == WinUsb.LCDVid)
+                if ((pid == LCDPid && vid == WinUsb.LCDVid)
                     || (pid == RFReceiverPid && vid == WinUsb.RFReceiverVid)
                     || (pid == RFSenderPid && vid == WinUsb.RFSenderVid)
                     )
@@ -664,7 +664,7 @@ namespace UpdateLCDFW
         public bool Send(CmdType cmdType, byte b)
         {
             byte[] rWriteBuf = GetBaseCmdBuf((byte)cmdType, out long t);
-            rWriteBuf[8] = (byte)b;
+            rWriteBuf[8] = b;
             byte[] buf = Encrypt(rWriteBuf);
             return Send(buf, t) == LibUsbDotNet.Main.ErrorCode.Success;
         }
@@ -686,7 +686,7 @@ namespace UpdateLCDFW
         private byte[] GetBaseCmdBuf(byte cmd, out long t)
         {
             byte[] rWriteBuf = new byte[504];
-            rWriteBuf[0x00] = (byte)(cmd);
+            rWriteBuf[0x00] = cmd;
             rWriteBuf[0x02] = 0x1a;
             rWriteBuf[0x03] = 0x6d;
             t = GetTimeStamp();

@@ -594,11 +594,7 @@ namespace UpdateLCDFW
                     ConsecutiveRetries++;
                     return WriterUnavailable;
                 }
-                ErrorCode ec;
-                int txlen;
-                {
-                    ec = writer.Write(bytes, 50, out txlen);
-                }
+                ErrorCode ec = writer.Write(bytes, 50, out int txlen);
                 if (ec != LibUsbDotNet.Main.ErrorCode.Success)
                 {
                     ConsecutiveRetries++;
@@ -750,9 +746,7 @@ namespace UpdateLCDFW
             lock (lockObj)
             {
 
-                string fileSaveUrl = targetFile;
                 byte[] readBuf = new byte[102400];
-                Buffer.BlockCopy(readBuf, 0, readBuf, 0, readBuf.Length);
                 try
                 {
                     int writeLen;
@@ -762,10 +756,10 @@ namespace UpdateLCDFW
                         writeLen = fs.Read(readBuf, 512, (int)fs.Length);
                     }
                     byte[] cmdBuf = GetBaseCmdBuf((byte)CmdType.MSG_QERRN_CMD_RV0_FILE_START, out long t);
-                    cmdBuf[8] = (byte)((fileSaveUrl.Length >> 24) & 0xff);
-                    cmdBuf[9] = (byte)((fileSaveUrl.Length >> 16) & 0xff);
-                    cmdBuf[10] = (byte)((fileSaveUrl.Length >> 8) & 0xff);
-                    cmdBuf[11] = (byte)(fileSaveUrl.Length & 0xff);
+                    cmdBuf[8] = (byte)((targetFile.Length >> 24) & 0xff);
+                    cmdBuf[9] = (byte)((targetFile.Length >> 16) & 0xff);
+                    cmdBuf[10] = (byte)((targetFile.Length >> 8) & 0xff);
+                    cmdBuf[11] = (byte)(targetFile.Length & 0xff);
 
                     cmdBuf[12] = (byte)((writeLen >> 24) & 0xff);
                     cmdBuf[13] = (byte)((writeLen >> 16) & 0xff);
@@ -773,7 +767,7 @@ namespace UpdateLCDFW
                     cmdBuf[15] = (byte)(writeLen & 0xff);
 
 
-                    byte[] pathBytes = Encoding.ASCII.GetBytes(fileSaveUrl);
+                    byte[] pathBytes = Encoding.ASCII.GetBytes(targetFile);
                     Array.Copy(pathBytes, 0, cmdBuf, 16, pathBytes.Length);
                     this.Encrypt(cmdBuf).CopyTo(readBuf, 0);
                     if (Send(readBuf, t) == ErrorCode.Success)
@@ -799,18 +793,16 @@ namespace UpdateLCDFW
             lock (lockObj)
             {
 
-                string fileSaveUrl = targetFile;
                 byte[] readBuf = new byte[102400];
-                Buffer.BlockCopy(readBuf, 0, readBuf, 0, readBuf.Length);
                 try
                 {
                     Array.Resize(ref readBuf, Math.Max(readBuf.Length, 512 + (int)fs.Length));
                     int writeLen = fs.Read(readBuf, 512, (int)fs.Length);
                     byte[] cmdBuf = GetBaseCmdBuf((byte)CmdType.MSG_QERRN_CMD_RV0_FILE_START, out long t);
-                    cmdBuf[8] = (byte)((fileSaveUrl.Length >> 24) & 0xff);
-                    cmdBuf[9] = (byte)((fileSaveUrl.Length >> 16) & 0xff);
-                    cmdBuf[10] = (byte)((fileSaveUrl.Length >> 8) & 0xff);
-                    cmdBuf[11] = (byte)(fileSaveUrl.Length & 0xff);
+                    cmdBuf[8] = (byte)((targetFile.Length >> 24) & 0xff);
+                    cmdBuf[9] = (byte)((targetFile.Length >> 16) & 0xff);
+                    cmdBuf[10] = (byte)((targetFile.Length >> 8) & 0xff);
+                    cmdBuf[11] = (byte)(targetFile.Length & 0xff);
 
                     cmdBuf[12] = (byte)((writeLen >> 24) & 0xff);
                     cmdBuf[13] = (byte)((writeLen >> 16) & 0xff);
@@ -818,7 +810,7 @@ namespace UpdateLCDFW
                     cmdBuf[15] = (byte)(writeLen & 0xff);
 
 
-                    byte[] pathBytes = Encoding.ASCII.GetBytes(fileSaveUrl);
+                    byte[] pathBytes = Encoding.ASCII.GetBytes(targetFile);
                     Array.Copy(pathBytes, 0, cmdBuf, 16, pathBytes.Length);
                     this.Encrypt(cmdBuf).CopyTo(readBuf, 0);
                     if (Send(readBuf, t) == ErrorCode.Success)
